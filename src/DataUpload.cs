@@ -104,7 +104,7 @@ namespace SyteRio
                 {
                     // The stream stays open until the post completes and is disposed when this
                     // block ends.
-                    using (var fileContent = new StreamContent(fi.Open(FileMode.Open)))
+                    using (var fileContent = new StreamContent(fi.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
                         fileContent.Headers.ContentType = new MediaTypeHeaderValue(mediatype);
                         content.Add(fileContent, "DallatiaData", fi.Name);

@@ -124,6 +124,20 @@ namespace SyteRio
         }
 
         [Fact]
+        public void Upload_ReadsAFileThatAnotherProgramHoldsOpen()
+        {
+            string path = WriteFile("open.xml", "<data/>");
+
+            using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                var (exitCode, output) = Run(_service.Endpoint, "tester", "secret", path);
+
+                Assert.Equal(0, exitCode);
+                Assert.True(_service.Printed("stored open.xml text/xml 7 bytes"), output);
+            }
+        }
+
+        [Fact]
         public void FailedUpload_PrintsTheServiceAnswerAndExitsOne()
         {
             string path = WriteFile("refused.xml", "<data/>");
