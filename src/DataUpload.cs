@@ -77,7 +77,7 @@ namespace SyteRio
 
         async Task<HttpResponseMessage> uploadFile(string endpoint, string clientid, string clientsecret, string filepath, string prefix)
         {
-            HttpResponseMessage retval2 = null;
+            HttpResponseMessage retval = null;
             FileInfo fi = null;
             string mediatype = "text/xml";
             try
@@ -108,7 +108,7 @@ namespace SyteRio
                     {
                         fileContent.Headers.ContentType = new MediaTypeHeaderValue(mediatype);
                         content.Add(fileContent, "DallatiaData", fi.Name);
-                        retval2 = await AppHolder.HttpClient.PostAsync(endpoint, content);
+                        retval = await AppHolder.HttpClient.PostAsync(endpoint, content);
                     }
                 }
             }
@@ -120,12 +120,12 @@ namespace SyteRio
             {
                 fi = null;
             }
-            return retval2;
+            return retval;
         }
 
         private string getMediaType(string filename)
         {
-            string retval2 = "text/xml";
+            string retval = "text/xml";
             string[] parts = null;
 
             try
@@ -138,19 +138,19 @@ namespace SyteRio
                     switch ( parts[(parts.Length-1)].ToLowerInvariant() )
                     {
                         case "csv":
-                            retval2 = "text/csv";
+                            retval = "text/csv";
                             break;
                         case "zip":
-                            retval2 = "application/zip";
+                            retval = "application/zip";
                             break;
                     }
                 }
             }
             catch
             {
-                retval2 = "text/xml";
+                retval = "text/xml";
             }
-            return retval2;
+            return retval;
         }
     }
 }
