@@ -55,7 +55,7 @@ namespace SyteRio
                         throw (new Exception(responsemessage));
                     }
                     Console.WriteLine("\r\nFile successfully uploaded!");
-                    Environment.Exit((int)0);
+                    Environment.Exit(0);
                 }
                 else
                 {
@@ -66,7 +66,7 @@ namespace SyteRio
             {
                 Console.WriteLine("\r\nError uploading file:\r\n\r\n");
                 Console.WriteLine(x.ToString());
-                Environment.Exit((int)1);
+                Environment.Exit(1);
             }
             finally
             {
